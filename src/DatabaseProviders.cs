@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using psabackupcommon;
+using psadumpschema;
+using psadumpschema.Types;
+using psabackupcommon.Logger;
+
+namespace psadumpagent
+{
+    /// <summary>
+    /// Maps database server types to their dump providers, built lazily on first lookup.
+    /// </summary>
+    public static class DatabaseProviders
+    {
+        private static void load()
+        {
+            Logger.Debug("Loading database providers");
+            m_providers = new Dictionary<DatabaseType, DatabaseProvider>();
+
+            m_providers[DatabaseType.MsSql] = new MsSqlDatabaseProvider();
+            m_providers[DatabaseType.MySQL] = new MySqlDatabaseProvider();
+        }
+
+        public static DatabaseProvider getDatabaseProvider(DbServer dbserver)
+        {
+            if (dbserver == null)
+                throw new ArgumentNullException("dbserver");
+
+            if (dbserver.type == null)
+                throw new ArgumentNullException("dbserver.type");
+
+            // Lazy loading without locking, so concurrent first calls may each build the
+            // dictionary.
+            if (m_providers == null)
+                load();
+
+            if (m_providers.ContainsKey(dbserver.type.Value))
+            {
+                return m_providers[dbserver.type.Value];
+            }
+
+            // Any type other than MsSql and MySQL ends up here.
+            throw new BUException(string.Format("Provider for database of type '{0}' is not found!", dbserver.type.Value));
+        }
+
+        private static Dictionary<DatabaseType, DatabaseProvider> m_providers;
+    }
+}
