@@ -4,8 +4,6 @@ using PsaFactory;
 using System;
 using System.Collections.Generic;
 using psabackupcommon.Logger;
-using psabackupcommon.FileUtils;
-using psabackupcommon.ExecUtils;
 
 
 namespace psadumpagent {

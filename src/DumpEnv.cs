@@ -5,10 +5,9 @@ using System.Linq;
 using System.IO;
 using System.Xml;
 using PsaFactory;
-using psabackupcommon.AbstractAgent;
+using psabackupcommon;
 using psabackupcommon.Logger;
-using psabackupcommon.FileUtils;
-using psabackupcommon.ExecUtils;
+using ExecResult = psabackupcommon.ExecUtils.ExecResult;
 using psadumpschema;
 using psadumpschema.Types;
 
@@ -26,6 +25,9 @@ public class DumpEnv : CommonEnv, IDisposable
    private RepositoryHelper m_repository;
 
    public DumpParams      Params { get { return m_params; } }
+   public PsaStructure    PsaStructure { get; set; }
+   public RepositoryHelper Repository { get { return m_repository; } }
+   public DumpStatistics  Statistics { get; } = new DumpStatistics();
 
    internal override CommonParameters CommonParameters
    {
@@ -68,11 +70,11 @@ public class DumpEnv : CommonEnv, IDisposable
       m_repository = new RepositoryHelper(this);
       if (!string.IsNullOrEmpty(RepositoryHelper.DefaultDumpDirectory))
       {
-         m_repository.Connect(RepositoryHelper.DefaultDumpDirectory);
+         m_repository.Connect(RepositoryHelper.DefaultDumpDirectory, null, null);
       }
       else if (!string.IsNullOrEmpty(m_params.m_sessionPath))
       {
-         m_repository.Connect(m_params.m_sessionPath);
+         m_repository.Connect(m_params.m_sessionPath, null, null);
       }
       else
       {
@@ -243,6 +245,11 @@ public class DumpEnv : CommonEnv, IDisposable
          Logger.IgnoreError(ex);
       }
       return status;
+   }
+
+   public string GetMysqlDumpBinaryPath()
+   {
+      return System.IO.Path.Combine(getConfigParam("MYSQL_BIN_D"), "mysqldump");
    }
 
    private string getPsaDumpLogPath()
