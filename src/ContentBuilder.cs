@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using psadumpschema;
+using Types = psadumpschema.Types;
 using psabackupcommon;
 using psarepository;
 using System.Reflection;

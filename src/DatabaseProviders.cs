@@ -18,8 +18,8 @@ namespace psadumpagent
             Logger.Debug("Loading database providers");
             m_providers = new Dictionary<DatabaseType, DatabaseProvider>();
 
-            m_providers[DatabaseType.MsSql] = new MsSqlDatabaseProvider();
-            m_providers[DatabaseType.MySQL] = new MySqlDatabaseProvider();
+            m_providers[DatabaseType.MSSQL] = new MsSqlDatabaseProvider();
+            m_providers[DatabaseType.MySql] = new MySqlDatabaseProvider();
         }
 
         public static DatabaseProvider getDatabaseProvider(DbServer dbserver)
@@ -40,7 +40,7 @@ namespace psadumpagent
                 return m_providers[dbserver.type.Value];
             }
 
-            // Any type other than MsSql and MySQL ends up here.
+            // Any type other than MSSQL and MySql ends up here.
             throw new BUException(string.Format("Provider for database of type '{0}' is not found!", dbserver.type.Value));
         }
 

@@ -9,7 +9,7 @@ namespace psadumpagent
 		/// The default format follows the DumpMsSqlToScript setting at the time the object is
 		/// constructed.
 		/// </summary>
-		public DumpMsSqlFormat m_msSqlDumpFormat = BackupConfig.DumpMsSqlToScript ? DumpMsSqlFormat.SQL_SCRIPT : DumpMsSqlFormat.ALL_FILES;
+		public DumpMsSqlFormat m_msSqlDumpFormat = BackupConfig.DumpMsSqlToScript ? DumpMsSqlFormat.SqlScript : DumpMsSqlFormat.Native;
 
 		public DumpParams()
 			: base()

@@ -140,11 +140,13 @@ public abstract class MailContentCommon
 
 
    /// <summary>
-   /// This appends on every call, so building the accounts string twice lists each account twice
-   /// per domain.
+   /// Groups the mail names by domain anew on every call, so the accounts string can be built
+   /// more than once.
    /// </summary>
    private void GatherDomainsInfo()
    {
+      m_domains.Clear();
+      m_domainMails.Clear();
       foreach (MailName mail in m_mailNames)
       {
          if (!m_domains.Contains(mail.DomainName))

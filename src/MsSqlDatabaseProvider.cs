@@ -16,7 +16,7 @@ namespace psadumpagent
 		override public DatabaseType Type => DatabaseType.MSSQL;
 
 		/// <summary>
-		/// Returns DUMP_ASCII for a script dump and DUMP_NATIVE for a native backup. The connection
+		/// Returns SqlDump for a script dump and SqlNativeDump for a native backup. The connection
 		/// is disposed on every path.
 		/// </summary>
 		protected override CidType doDump( DumpEnv env, Database database, DbServer dbserver,
@@ -25,9 +25,9 @@ namespace psadumpagent
 			string hostName = SqlUtils.PrepareMsSqlHostName( dbserver.host );
 
 			DumpParams p = env.Params;
-			// This check runs before any connection is opened, so a remote NativeAlways request
+			// This check runs before any connection is opened, so a remote Native request
 			// never touches the database server.
-			if ( p.m_msSqlDumpFormat == DumpMsSqlFormat.NativeAlways && !SqlUtils.IsLocalhostMSSQL( hostName ) )
+			if ( p.m_msSqlDumpFormat == DumpMsSqlFormat.Native && !SqlUtils.IsLocalhostMSSQL( hostName ) )
 				throw new InformationalException( "Unable to back up MS-SQL database '" + database.name
 					+ "'. Zalnotor does not support backing up MS-SQL databases located on a remote server."
 					+ " Only Zalnotor configuration for this database will be backed up." );
@@ -41,7 +41,7 @@ namespace psadumpagent
 						&& !SqlUtils.IsLocalhostMSSQL( hostName ) )
 				{
 					doScriptDump( env, con, backupFileName );
-					return CidType.DUMP_ASCII;
+					return CidType.SqlDump;
 				}
 
 				// With NativeIfPossible, a remote server falls back to a script dump unless all
@@ -52,15 +52,15 @@ namespace psadumpagent
 				{
 					env.addDebug( "Unable to create the native MS SQL database dump: MS SQL server backup settings are not defined. Try to create SQL-script dump." );
 					doScriptDump( env, con, backupFileName );
-					return CidType.DUMP_ASCII;
+					return CidType.SqlDump;
 				}
 
-				// A local server is reached here for NativeAlways, NativeOnlyLocal or
+				// A local server is reached here for Native, NativeOnlyLocal or
 				// NativeIfPossible. It is backed up straight to the target file.
 				if ( SqlUtils.IsLocalhostMSSQL( hostName ) )
 				{
 					doNativeDump( con, database.name, backupFileName );
-					return CidType.DUMP_NATIVE;
+					return CidType.SqlNativeDump;
 				}
 
 				// Only a remote NativeIfPossible request with share settings defined reaches this
@@ -129,7 +129,7 @@ namespace psadumpagent
 							databaseName )
 				);
 				doScriptDump( env, con, backupFileName );
-				return CidType.DUMP_ASCII;
+				return CidType.SqlDump;
 			}
 
 			// The share connection stays open through the backup, the copy and the cleanup. It is
@@ -151,7 +151,7 @@ namespace psadumpagent
 				{
 					doNativeDump( con, databaseName, tempFilePathAtDBMS );
 					File.Copy( tempFilePathAtOurMachine, backupFileName, true );
-					return CidType.DUMP_NATIVE;
+					return CidType.SqlNativeDump;
 				}
 				finally
 				{

@@ -186,9 +186,8 @@ namespace psadumpagent
                 if (m_serverVersion != null)
                 {
                     var currentVerStr = SqlUtils.GetMsSqlVersion(connection);
-                    // This Version is built before the emptiness check, so an empty version string
-                    // throws here rather than being skipped.
-                    var currentVerMajor = new Version(currentVerStr);
+                    // An empty version string is skipped.
+                    var currentVerMajor = string.IsNullOrEmpty(currentVerStr) ? null : new Version(currentVerStr);
                     if (!string.IsNullOrEmpty(currentVerStr) && m_serverVersion > currentVerMajor)
                     {
                         m_env.addWarning(string.Format(@"Your are attempt to restore dump from MSSQL {0} to MSSQL {1}. Newer version of MSSQL may have SQL instructions, which are not supported by the previous version. Check restoration log for any errors", m_serverVersion, currentVerMajor));
@@ -443,15 +442,16 @@ namespace psadumpagent
                     // A file whose ChangedPath was never set is replaced with an empty path.
                     retString = filenameRegex.Replace(retString, string.Format("FILENAME = N'{0}'", EscapeSqlString(pathChange.ChangedPath)));
 
-                    // Size clauses are parsed once for each data file on any line containing them,
-                    // but the recorded ScriptChange is never added to m_scriptChanges, so
-                    // finallyDBChanges has nothing to reapply.
-                    if (pathChange.PathType == PathType.DataFile)
+                    // A data file's size clauses are taken only from the file specification that
+                    // names it, and recorded under its name for finallyDBChanges to put back.
+                    Match fileSpec = Regex.Match(retString, String.Format(@"\(\s*NAME\s*=\s*N'{0}'[^)]*\)", Regex.Escape(EscapeSqlString(pathChange.Name))), RegexOptions.IgnoreCase);
+                    if (pathChange.PathType == PathType.DataFile && fileSpec.Success)
                     {
                         ScriptChange scriptChange = new ScriptChange(pathChange.Name);
-                        retString = ParseSize(retString, scriptChange);
-                        retString = ParseMaxSize(retString, scriptChange);
-                        retString = ParseGrowth(retString, scriptChange);
+                        string spec = ParseGrowth(ParseMaxSize(ParseSize(fileSpec.Value, scriptChange), scriptChange), scriptChange);
+                        retString = retString.Substring(0, fileSpec.Index) + spec + retString.Substring(fileSpec.Index + fileSpec.Length);
+                        m_scriptChanges.RemoveAll(change => change.Name == pathChange.Name);
+                        m_scriptChanges.Add(scriptChange);
                     }
                 }
                 if (orgString != retString)

@@ -103,11 +103,9 @@ namespace psadumpagent
 
         protected override void addLog(LogType logType, string message, string details)
         {
-            // Messages are dropped when no logger pointer was given or when the level is more
-            // verbose than requested; this relies on LogType values growing with verbosity, ERROR
-            // lowest.
-            if (m_params.m_loggerPointer == IntPtr.Zero ||
-                (int)logType > m_params.m_verboseLevel)
+            // Messages are dropped when the level is more verbose than requested; this relies on
+            // LogType values growing with verbosity, ERROR lowest.
+            if ((int)logType > m_params.m_verboseLevel)
             {
                 return;
             }
@@ -389,13 +387,13 @@ namespace psadumpagent
             if (null == con)
             {
 
-                string[] protocols = new string[] { "dbmslpcn", "dbnmpntw" };
+                string[] protocols = new string[] { "lpc", "np" };
                 foreach (string protocol in protocols)
                 {
                     try
                     {
                         addDebug(string.Format("Trying protocol: {0}", protocol));
-                        connStr.NetworkLibrary = protocol;
+                        connStr.DataSource = protocol + ":" + hostName;
                         con = new SqlConnection(connStr.ToString());
                         con.Open();
                         return con;

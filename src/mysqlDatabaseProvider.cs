@@ -17,9 +17,9 @@ namespace psadumpagent
     public class MySqlDatabaseProvider : DatabaseProvider
     {
         override public DatabaseType Type { get { return DatabaseType.MySql; } }
-        override public bool CanFilterTables { get { return true; } }
+        public bool CanFilterTables { get { return true; } }
 
-        override public List<string> GetTables (string dbName, DbServer dbServer)
+        public List<string> GetTables (string dbName, DbServer dbServer)
         {
             using (IPSADatabase db = connect(dbName, dbServer))
             {
@@ -35,9 +35,8 @@ namespace psadumpagent
             }
         }
 
-        protected override void doDump (PsaDumpagent dumpAgent, Database database, List<string> tables,
-            DbServer dbserver, Dictionary<string, string> dbServerParameters,
-            DumpParams dumpParams, string saveDbPath)
+        protected override CidType doDump (DumpEnv env, Database database,
+            DbServer dbserver, Dictionary<string, string> dbServerParameters, string backupFileName)
         {
             string host = dbserver.host;
             string adminName = dbserver.dbAdmin.name;
@@ -51,7 +50,7 @@ namespace psadumpagent
             if (!Int32.TryParse(dbserver.port, out port))
                 port = 3306;
 
-            string dumpFileName = CommonEnv.GetTempFileName("mysdp-dd-dump");
+            string dumpFileName = backupFileName;
             string configFileName = CommonEnv.GetTempFileName("mysdp-dd-config");
 
             // This is set only when this method itself turned SystemBackupEnabled off, so the
@@ -91,13 +90,6 @@ namespace psadumpagent
                     }
                 }
 
-                string tablesArgs = string.Empty;
-                // A null table list dumps the whole database; each table name becomes a separate
-                // escaped argument after the database name.
-                if (tables != null)
-                    tables.ForEach(tableName =>
-                        tablesArgs += string.Format(" {0}", ExecUtils.escapeCmdArgument(tableName)));
-
                 // --defaults-extra-file must come first among the options, or mysqldump does not
                 // read the password file.
                 string cmdLine =
@@ -114,40 +106,35 @@ namespace psadumpagent
                     ExecUtils.escapeCmdArgument("--") +
                     " " +
                     ExecUtils.escapeCmdArgument(database.name) +
-                    tablesArgs +
                     " > " +
                     ExecUtils.escapeCmdArgument(dumpFileName);
 
                 // Standard output is redirected to the dump file by the "> file" part of the
                 // command line.
-                ExecUtils.ExecResult res = dumpAgent.DumpEnv.execExtUtil(dumpAgent.DumpEnv.GetMysqlDumpBinaryPath(), cmdLine);
+                ExecUtils.ExecResult res = env.execExtUtil(env.GetMysqlDumpBinaryPath(), cmdLine);
 
                 // Exit code 2 causes one retry with --skip-secure-auth; any other failure, or a
                 // failed retry, falls through to the check below.
                 if (res.ExitCode == 2)
                 {
-                    dumpAgent.DumpEnv.addDebug(
+                    env.addDebug(
                         String.Format("The mysqldump failed with error '{0}'. Try to use '--skip-secure-auth' option.",
                             res.ExitCode), res.OutputString);
                     // Try to use --skip-secure-auth (added in MySQL 5.6.5) only if
                     // the first attempt has returned 2 ("unknown option")
-                    res = dumpAgent.DumpEnv.execExtUtil(dumpAgent.DumpEnv.GetMysqlDumpBinaryPath(), "--skip-secure-auth " + cmdLine);
+                    res = env.execExtUtil(env.GetMysqlDumpBinaryPath(), "--skip-secure-auth " + cmdLine);
                 }
 
                 // Every nonzero exit code ends up here and aborts the dump of this database with a
                 // BUException that carries the tool's output.
                 if (res.ExitCode != 0)
                 {
-                    dumpAgent.DumpEnv.addDebug(
+                    env.addDebug(
                         String.Format("The mysqldump failed with error '{0}'", res.ExitCode), res.OutputString);
                     throw new BUException(
                         String.Format("Cannot backup content of database '{0}'. The mysqldump utility has returned '{1}'.\nSTDERR: {2}",
                             database.name, res.ExitCode, res.OutputString));
                 }
-
-                ContentBuilder cb = dumpAgent.CreateContentBuilder();
-                cb.AddFileToContent(
-                    database, CidType.MySqlDump, dumpFileName, database, "sqldump");
 
             }
             finally
@@ -166,22 +153,10 @@ namespace psadumpagent
                 {
                     if (File.Exists(configFileName))
                         FileUtils.TryDeleteFile(configFileName);
-
-                    // With no saveDbPath the dump file is deleted after being added to the
-                    // content; otherwise it is moved there under the database name.
-                    if (String.IsNullOrEmpty(saveDbPath))
-                    {
-                        FileUtils.TryDeleteFile(dumpFileName);
-                    }
-                    else
-                    {
-                        System.IO.File.Move(dumpFileName,
-                            System.IO.Path.Combine(saveDbPath, database.name));
-                    }
                 }
                 catch (Exception e)
                 {
-                    dumpAgent.DumpEnv.ignoreException(e);
+                    env.ignoreException(e);
                     // ignore
                 }
                 #pragma warning restore 168
@@ -191,7 +166,7 @@ namespace psadumpagent
             // failure here only adds a warning and does not abort the backup.
             try
             {
-                dumpAgent.DumpEnv.addDebug(String.Format("Dump charset and collation of database '{0}'", database.name));
+                env.addDebug(String.Format("Dump charset and collation of database '{0}'", database.name));
                 using (IPSADatabase db = connect(database.name, dbserver))
                 {
                     using (IPSARecordset rs = db.query("SHOW VARIABLES LIKE \"collation_database\""))
@@ -208,20 +183,11 @@ namespace psadumpagent
             }
             catch (Exception e)
             {
-                dumpAgent.DumpEnv.addWarning(String.Format("Cannot dump collation for database '{0}'", database.name),
+                env.addWarning(String.Format("Cannot dump collation for database '{0}'", database.name),
                     e.Message);
             }
+            return CidType.MySqlDump;
 		}
-
-
-        /// <summary>
-        /// This overload is not supported for MySQL; only the overload with the table list is used.
-        /// </summary>
-        protected override CidType doDump (DumpEnv env, Database database,
-            DbServer dbserver, Dictionary<string, string> dbServerParameters, string backupFileName)
-        {
-            throw new NotSupportedException();
-        }
 
         /// <summary>
         /// Opens a connection and selects dbName. If the USE statement fails, the connection is
