@@ -252,6 +252,86 @@ public class DumpEnv : CommonEnv, IDisposable
       return System.IO.Path.Combine(getConfigParam("MYSQL_BIN_D"), "mysqldump");
    }
 
+   /// <summary>
+   /// Packs a folder or a single file, limited by include and exclude patterns, into the
+   /// repository under sourcePath. The user and password of the Windows account that reads the
+   /// content are not used: the files are read as the agent's own user.
+   /// </summary>
+   public Cid AddToRepository(CidType cidType, string dir, string sourcePath, string fileName,
+      string[] include, string[] exclude, string user, string password)
+   {
+      addDebug(string.Format("AddToRepository: {0} '{1}' to '{2}/{3}'", cidType, dir, sourcePath, fileName),
+         string.Format("include: {0}; exclude: {1}", include == null ? "" : string.Join(",", include),
+            exclude == null ? "" : string.Join(",", exclude)));
+      return m_repository.Pack(cidType, dir, sourcePath, fileName, include, exclude, null);
+   }
+
+
+   /// <summary>
+   /// Packs only the files named in listingFile (paths relative to dir).
+   /// </summary>
+   public Cid AddToRepository(CidType cidType, string dir, string sourcePath, string fileName,
+      string listingFile, string user, string password)
+   {
+      addDebug(string.Format("AddToRepository: {0} '{1}' to '{2}/{3}'", cidType, dir, sourcePath, fileName),
+         "listing: " + listingFile);
+      return m_repository.Pack(cidType, dir, sourcePath, fileName, null, null, listingFile);
+   }
+
+
+   /// <summary>
+   /// Packs the files of listingFilePath that changed since lastIndexPath, writes the current
+   /// index to outIndexFilePath and adds the earlier increments still needed to dependencies.
+   /// </summary>
+   public Cid AddToRepositoryIncrementally(CidType cidType, string listingFilePath, string lastIndexPath,
+      string lastIncrementFile, string directoryToBackup, string sourcePath, string fileName,
+      string outIndexFilePath, SortedSet<string> dependencies, string user, string password)
+   {
+      addDebug(string.Format("AddToRepositoryIncrementally: {0} '{1}' to '{2}/{3}'", cidType, directoryToBackup, sourcePath, fileName),
+         string.Format("listing: {0}; last index: {1}; last increment: {2}", listingFilePath, lastIndexPath, lastIncrementFile));
+      return m_repository.PackIncrementally(cidType, listingFilePath, lastIndexPath, lastIncrementFile,
+         directoryToBackup, sourcePath, fileName, outIndexFilePath, dependencies);
+   }
+
+
+   /// <summary>
+   /// Stores a file as it is. This repository has no separate export step, so this and
+   /// AddFileToRepositoryWithoutExport store the same way.
+   /// </summary>
+   public void AddFileToRepository(string path, string objectPath, string fileName)
+   {
+      addDebug(string.Format("AddFileToRepository: '{0}' to '{1}/{2}'", path, objectPath, fileName));
+      m_repository.Repository.PutFile(path, objectPath, fileName);
+   }
+
+
+   public void AddFileToRepositoryWithoutExport(string file, string objectPath, string name)
+   {
+      addDebug(string.Format("AddFileToRepositoryWithoutExport: '{0}' to '{1}/{2}'", file, objectPath, name));
+      m_repository.Repository.PutFile(file, objectPath, name);
+   }
+
+
+   /// <summary>
+   /// Records a written dump XML (its size including children and its owner) so the panel can
+   /// discover the backup.
+   /// </summary>
+   public void AddDiscoveryToRepository(string objectPath, string xmlName, long size, string objId,
+      string childGuid, string ownerGuid, string ownerType, bool isMain)
+   {
+      addDebug(string.Format("AddDiscoveryToRepository: '{0}/{1}' size {2}, object '{3}' ({4}), owner '{5}' ({6}){7}",
+         objectPath, xmlName, size, objId, childGuid, ownerGuid, ownerType, isMain ? ", main" : ""));
+      m_repository.Repository.AddDiscovery(objectPath, xmlName, size, objId, childGuid, ownerGuid, ownerType, isMain);
+   }
+
+
+   public void CreateDumpIndex(string objectPath, string xmlName, FileNameStructureCreator.IndexData indexData)
+   {
+      addDebug(string.Format("CreateDumpIndex: '{0}/{1}', {2} content indexes", objectPath, xmlName,
+         indexData == null ? 0 : indexData.pathName.Count));
+      m_repository.Repository.AddDumpIndex(objectPath, xmlName, indexData == null ? null : indexData.pathName);
+   }
+
    private string getPsaDumpLogPath()
    {
       return System.IO.Path.Combine(m_params.m_sessionPath, "psadump.log");

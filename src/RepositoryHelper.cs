@@ -3,10 +3,9 @@ using System.IO;
 using System.Collections.Generic;
 
 using psadumpschema;
-using psadump;
+using psadumpschema.Types;
 using psarepository;
 using PsaFactory;
-using BackupStorage;
 
 namespace psadumpagent
 {
@@ -36,6 +35,14 @@ namespace psadumpagent
         private readonly CommonEnv Env;
 
         public bool DoNotCompress { get; set; }
+
+        public Repository Repository
+        {
+            get
+            {
+                return m_repository;
+            }
+        }
 
         internal void ConnectToExist(IntPtr repositoryPointer)
         {
@@ -78,6 +85,77 @@ namespace psadumpagent
         }
 
 
+
+        /// <summary>
+        /// Packs a folder or a file into "&lt;objectPath&gt;/&lt;fileName&gt;.zip", uncompressed when
+        /// DoNotCompress is set and cut into volumes of SplitSize bytes when one is set. Returns null,
+        /// with a warning, when the source does not exist: nothing is stored then.
+        /// </summary>
+        public Cid Pack(CidType cidType, string source, string objectPath, string fileName,
+            string[] include, string[] exclude, string listingFile)
+        {
+            if (!File.Exists(source) && !Directory.Exists(source))
+            {
+                Env.addWarning(String.Format("Cannot backup '{0}': it does not exist", source));
+                return null;
+            }
+            List<KeyValuePair<string, long>> volumes = m_repository.Pack(source, listingFile, include, exclude,
+                objectPath, fileName, DoNotCompress, SplitSize);
+
+            Cid cid = new Cid();
+            cid.type = new CidTypeEntity(cidType);
+            cid.path = objectPath;
+            foreach (KeyValuePair<string, long> volume in volumes)
+            {
+                ContentFile contentFile = new ContentFile();
+                contentFile.Value = volume.Key;
+                contentFile.size = new CLong(volume.Value);
+                cid.ContentFile.Add(contentFile);
+            }
+            return cid;
+        }
+
+        /// <summary>
+        /// Packs only the files of listingFilePath (relative to directoryToBackup) that are new or
+        /// changed since the last index; the unchanged ones stay in the increments that
+        /// dependencies receives, and the current index is written to outIndexFilePath.
+        /// </summary>
+        public Cid PackIncrementally(CidType cidType, string listingFilePath, string lastIndexPath,
+            string lastIncrementFile, string directoryToBackup, string objectPath, string fileName,
+            string outIndexFilePath, SortedSet<string> dependencies)
+        {
+            if (!Directory.Exists(directoryToBackup))
+            {
+                Env.addWarning(String.Format("Cannot backup '{0}': it does not exist", directoryToBackup));
+                return null;
+            }
+            string changedFiles = CommonEnv.GetTempFileName("rh-pi-changed");
+            try
+            {
+                m_repository.CreateIncrementIndex(listingFilePath, directoryToBackup, lastIndexPath, lastIncrementFile,
+                    objectPath + "/" + fileName + ".zip", changedFiles, outIndexFilePath, dependencies, null, null);
+                return Pack(cidType, directoryToBackup, objectPath, fileName, null, null, changedFiles);
+            }
+            finally
+            {
+                psabackupcommon.FileUtils.TryDeleteFile(changedFiles);
+            }
+        }
+
+        /// <summary>
+        /// Writes the files of listingFilePath (a listing file or a folder) that are new or changed
+        /// since lastIndexPath to outChangedFileListPath and the current index, in which those files
+        /// are held by baseFilePath, to outIndexFilePath. The earlier increments still holding
+        /// unchanged files are added to outDependencies. An index of another domain is not used.
+        /// </summary>
+        public void CreateChangedFilesListAndCurrentBackupIndex(string listingFilePath, string lastIndexPath,
+            string lastIncrementFile, string baseFilePath, string outChangedFileListPath, string outIndexFilePath,
+            SortedSet<string> outDependencies, string domainId, List<string> excludes)
+        {
+            Env.addDebug(String.Format("RepositoryHelper: changed files of '{0}' since '{1}'", listingFilePath, lastIndexPath));
+            m_repository.CreateIncrementIndex(listingFilePath, null, lastIndexPath, lastIncrementFile, baseFilePath,
+                outChangedFileListPath, outIndexFilePath, outDependencies, domainId, excludes);
+        }
 
         public static String DefaultDumpDirectory
         {
