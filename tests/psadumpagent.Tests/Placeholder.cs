@@ -1,1 +1,0 @@
-namespace psadumpagent.Tests { }
