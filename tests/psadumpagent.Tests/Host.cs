@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Xunit;
 
 // The library keeps process-wide state (the logger, DumpStatus, the mail utility starter): tests
@@ -23,9 +24,7 @@ namespace psadumpagent.Tests
 
         static Host()
         {
-            SourceRoot = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(SourceRoot, "psadumpagent.slnx")))
-                SourceRoot = Path.GetDirectoryName(SourceRoot);
+            SourceRoot = sourceRoot();
             Root = Path.Combine(Path.GetTempPath(), "psahost-" + Guid.NewGuid().ToString("N"));
 
             ProcessStartInfo start = new ProcessStartInfo("bash") { RedirectStandardOutput = true, UseShellExecute = false };
@@ -44,6 +43,11 @@ namespace psadumpagent.Tests
                 Environment.SetEnvironmentVariable("PSA_SETTINGS", settings);
             }
             Environment.SetEnvironmentVariable("windir", Path.Combine(Root, "win"));
+        }
+
+        private static string sourceRoot([CallerFilePath] string thisFile = null)
+        {
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(thisFile), "..", ".."));
         }
 
         public const string DbUser = "psa_admin";
