@@ -92,8 +92,9 @@ namespace psadumpagent
 
                 // --defaults-extra-file must come first among the options, or mysqldump does not
                 // read the password file.
+                string defaultsFileOption = "--defaults-extra-file=\"" + configFileName + "\"";
                 string cmdLine =
-                    "--defaults-extra-file=\"" + configFileName + "\"" +
+                    defaultsFileOption +
                     " -Q " +
                     ExecUtils.escapeCmdArgument("-h" + host) +
                     " " +
@@ -121,8 +122,9 @@ namespace psadumpagent
                         String.Format("The mysqldump failed with error '{0}'. Try to use '--skip-secure-auth' option.",
                             res.ExitCode), res.OutputString);
                     // Try to use --skip-secure-auth (added in MySQL 5.6.5) only if
-                    // the first attempt has returned 2 ("unknown option")
-                    res = env.execExtUtil(env.GetMysqlDumpBinaryPath(), "--skip-secure-auth " + cmdLine);
+                    // the first attempt has returned 2 ("unknown option"), after --defaults-extra-file
+                    res = env.execExtUtil(env.GetMysqlDumpBinaryPath(),
+                        defaultsFileOption + " --skip-secure-auth" + cmdLine.Substring(defaultsFileOption.Length));
                 }
 
                 // Every nonzero exit code ends up here and aborts the dump of this database with a
