@@ -442,9 +442,9 @@ namespace psadumpagent
                     // A file whose ChangedPath was never set is replaced with an empty path.
                     retString = filenameRegex.Replace(retString, string.Format("FILENAME = N'{0}'", EscapeSqlString(pathChange.ChangedPath)));
 
-                    // A data file's size clauses are taken only from the file specification that
-                    // names it, and recorded under its name for finallyDBChanges to put back.
-                    Match fileSpec = Regex.Match(retString, String.Format(@"\(\s*NAME\s*=\s*N'{0}'[^)]*\)", Regex.Escape(EscapeSqlString(pathChange.Name))), RegexOptions.IgnoreCase);
+                    // A data file's size clauses are taken only from the file specification naming it
+                    // (a quoted path may hold ')'), and recorded under its name for finallyDBChanges.
+                    Match fileSpec = Regex.Match(retString, String.Format(@"\(\s*NAME\s*=\s*N'{0}'(?:'[^']*'|[^')])*\)", Regex.Escape(EscapeSqlString(pathChange.Name))), RegexOptions.IgnoreCase);
                     if (pathChange.PathType == PathType.DataFile && fileSpec.Success)
                     {
                         ScriptChange scriptChange = new ScriptChange(pathChange.Name);
