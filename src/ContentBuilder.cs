@@ -120,8 +120,8 @@ namespace psadumpagent
             if (filePrefix == null)
                 throw new ArgumentNullException("filePrefix");
 
-            string sourcePath = m_fsCreator.GetObjectPath(Object);
-            string fileName = m_fsCreator.GetObjectContentFileName(Object, filePrefix, string.Empty, false);
+            string sourcePath = m_fsCreator.GetObjectPath(Owner);
+            string fileName = m_fsCreator.GetObjectContentFileName(Owner, filePrefix, string.Empty, false);
             // Null credentials are passed to the repository as empty strings.
             Cid cid = m_dumpEnv.AddToRepository(cidType, directoryToBackup, sourcePath, fileName, listingFile, user??"", password??"");
             if (cid != null)

@@ -17,7 +17,6 @@ namespace psadumpschema.Types
         Vhost,
         Conf,
         Logs,
-        MailContent,
         SqlDump,
         SqlNativeDump,
         MySqlDump
@@ -33,7 +32,6 @@ namespace psadumpschema.Types
     public enum PasswordType
     {
         Plain,
-        Encrypted,
         CryptedPrivate
     }
 
