@@ -96,10 +96,7 @@ namespace psabackupcommon
         public static readonly Version EngineVersion_1_1 = new Version(1, 1);
         public static readonly Version EngineVersion_1_2 = new Version(1, 2);
 
-        public static Version EngineVersion
-        {
-            get { return EngineVersion_1_2; }
-        }
+        public static readonly Version EngineVersion = EngineVersion_1_2;
     }
 
     public interface IMsSqlScriptGenerator
