@@ -137,7 +137,6 @@ namespace psadumpagent
                         String.Format("Cannot backup content of database '{0}'. The mysqldump utility has returned '{1}'.\nSTDERR: {2}",
                             database.name, res.ExitCode, res.OutputString));
                 }
-
             }
             finally
             {

@@ -36,20 +36,20 @@ namespace ASPNETConfigure
         public Dictionary<string, string> ConnectionStrings { get; } = new Dictionary<string, string>();
         public Dictionary<string, string> CustomErrors { get; } = new Dictionary<string, string>();
 
-        public string CustomErrorsMode { get { return get("CustomErrorsMode"); } set { m_values["CustomErrorsMode"] = value; } }
-        public string DefaultLanguage { get { return get("DefaultLanguage"); } set { m_values["DefaultLanguage"] = value; } }
-        public bool DebugMode { get { return bool.TryParse(get("DebugMode"), out bool b) && b; } set { m_values["DebugMode"] = value ? "true" : "false"; } }
-        public string RequestEncoding { get { return get("RequestEncoding"); } set { m_values["RequestEncoding"] = value; } }
-        public string ResponseEncoding { get { return get("ResponseEncoding"); } set { m_values["ResponseEncoding"] = value; } }
-        public string FileEncoding { get { return get("FileEncoding"); } set { m_values["FileEncoding"] = value; } }
-        public string Culture { get { return get("Culture"); } set { m_values["Culture"] = value; } }
-        public string UICulture { get { return get("UICulture"); } set { m_values["UICulture"] = value; } }
-        public string TrustLevel { get { return get("TrustLevel"); } set { m_values["TrustLevel"] = value; } }
-        public bool LocationAllowOverride { get { return !bool.TryParse(get("LocationAllowOverride"), out bool b) || b; } set { m_values["LocationAllowOverride"] = value ? "true" : "false"; } }
-        public string AuthenticationMode { get { return get("AuthenticationMode"); } set { m_values["AuthenticationMode"] = value; } }
-        public int SessionTimeout { get { return int.TryParse(get("SessionTimeout"), out int m) ? m : 20; } set { m_values["SessionTimeout"] = value.ToString(); } }
+        public string CustomErrorsMode { set { m_values["CustomErrorsMode"] = value; } }
+        public string DefaultLanguage { set { m_values["DefaultLanguage"] = value; } }
+        public bool DebugMode { set { m_values["DebugMode"] = value ? "true" : "false"; } }
+        public string RequestEncoding { set { m_values["RequestEncoding"] = value; } }
+        public string ResponseEncoding { set { m_values["ResponseEncoding"] = value; } }
+        public string FileEncoding { set { m_values["FileEncoding"] = value; } }
+        public string Culture { set { m_values["Culture"] = value; } }
+        public string UICulture { set { m_values["UICulture"] = value; } }
+        public string TrustLevel { set { m_values["TrustLevel"] = value; } }
+        public bool LocationAllowOverride { set { m_values["LocationAllowOverride"] = value ? "true" : "false"; } }
+        public string AuthenticationMode { set { m_values["AuthenticationMode"] = value; } }
+        public int SessionTimeout { set { m_values["SessionTimeout"] = value.ToString(); } }
 
-        /// <summary>The value in effect: the one set or loaded, else the shipped default.</summary>
+        /// <summary>The value to save: the one set or loaded, else the shipped default.</summary>
         private string get(string name)
         {
             m_values.TryGetValue(name, out string v);

@@ -107,15 +107,11 @@ namespace psabackupcommon.Logger
                 writer.write(level, now, message, details);
         }
 
-        public static void Error(string message) { write(LogLevel.ERROR, message, null); }
         public static void Error(string message, string details) { write(LogLevel.ERROR, message, details); }
-        public static void Warning(string message) { write(LogLevel.WARNING, message, null); }
         public static void Warning(string message, string details) { write(LogLevel.WARNING, message, details); }
-        public static void Info(string message) { write(LogLevel.INFO, message, null); }
         public static void Info(string message, string details) { write(LogLevel.INFO, message, details); }
         public static void Debug(string message) { write(LogLevel.DEBUG, message, null); }
         public static void Debug(string message, string details) { write(LogLevel.DEBUG, message, details); }
-        public static void Trace(string message) { write(LogLevel.TRACE, message, null); }
         public static void Trace(string message, string details) { write(LogLevel.TRACE, message, details); }
 
         public static void IgnoreError(Exception ex)

@@ -10,12 +10,7 @@ namespace psacommon
         {
             public ConnectionParameters(string login, string password)
             {
-                Login = login;
-                Password = password;
             }
-
-            public string Login { get; private set; }
-            public string Password { get; private set; }
         }
 
         public string RemoteName { get; private set; }

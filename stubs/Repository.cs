@@ -345,8 +345,6 @@ namespace psarepository
                     yield return new KeyValuePair<string, string>(name, source);
                 yield break;
             }
-            if (!Directory.Exists(source))
-                throw new DirectoryNotFoundException(string.Format("'{0}' does not exist", source));
             if (listingFile != null)
             {
                 foreach (string line in File.ReadAllLines(listingFile).Where(l => l.Trim().Length > 0))

@@ -31,4 +31,4 @@ for path in files:
         hostlib.fail("backup_encrypt: no such backup file: " + path)
 with open(os.path.join(hostlib.state_dir(), "encrypted-files"), "a", encoding="utf-8") as out:
     out.writelines(p + "\n" for p in files)
-print("Encrypted %d file(s)" % len(files))
+print("Recorded %d file(s) for encryption" % len(files))

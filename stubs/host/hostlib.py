@@ -18,7 +18,7 @@ def settings():
 
 
 def setting(name):
-    value = os.environ.get(name) or settings().get(name)
+    value = settings().get(name)
     if not value:
         fail("setting %s is not set" % name)
     return value
@@ -35,13 +35,7 @@ def fail(message, code=1):
     sys.exit(code)
 
 
-class Progress:
-    """Progress records: the text, then a line holding only "." followed by CR."""
-
-    def __init__(self, formatted):
-        self.formatted = formatted
-
-    def __call__(self, kind, text=""):
-        line = "%s:%s" % (kind, text)
-        sys.stdout.write(line + "\n.\r\n" if self.formatted else line + "\n")
-        sys.stdout.flush()
+def progress(kind, text=""):
+    """A progress record: the text, then a line holding only "." followed by CR."""
+    sys.stdout.write("%s:%s\n.\r\n" % (kind, text))
+    sys.stdout.flush()

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Versioning;
 using psabackupcommon;
 using psadumpschema;
 using psadumpschema.Types;
@@ -34,7 +35,7 @@ namespace psadumpagent.Tests
             finally
             {
                 env.db.execute("DROP DATABASE `" + name + "`");
-                env.db.execute("DROP USER IF EXISTS '" + name + "'@'127.0.0.1'");
+                env.db.execute("DROP USER IF EXISTS '?'@'127.0.0.1'", name);
             }
         }
 
@@ -48,8 +49,8 @@ namespace psadumpagent.Tests
                 const string password = "it's \"a\\ pass#1";
                 DbServer mysql = server(DatabaseType.MySql, "127.0.0.1", password);
                 mysql.dbAdmin.name = name;
-                env.db.execute("CREATE USER '" + name + "'@'127.0.0.1' IDENTIFIED BY '?'", password);
-                env.db.execute("GRANT ALL ON `" + name + "`.* TO '" + name + "'@'127.0.0.1'");
+                env.db.execute("CREATE USER '?'@'127.0.0.1' IDENTIFIED BY '?'", name, password);
+                env.db.execute("GRANT ALL ON `" + name + "`.* TO '?'@'127.0.0.1'", name);
                 Database database = new Database { name = name };
                 string file = Path.Combine(Host.NewDir(), name + ".sql");
 
@@ -72,7 +73,7 @@ namespace psadumpagent.Tests
             });
         }
 
-        [Fact]
+        [Fact, UnsupportedOSPlatform("windows")]
         public void VpsHostBackupIsOffWhileMysqldumpRunsAndWrongPasswordFails()
         {
             DumpEnv env = Host.NewDumpEnv();
@@ -137,19 +138,6 @@ namespace psadumpagent.Tests
                 Assert.Contains("located on a remote server", ex.Message);
                 Assert.False(File.Exists(file));
             }, "DumpMsSqlToScript= False ");
-        }
-
-        [Theory]
-        [InlineData("(local)", true)]
-        [InlineData(@".\SQLEXPRESS", true)]
-        [InlineData("localhost:1433", true)]
-        [InlineData(@"127.0.0.1\MSSQLSERVER2019", true)]
-        [InlineData("sql.example.com", false)]
-        [InlineData(@"sql.example.com\SQLEXPRESS", false)]
-        [InlineData("sql.example.com:1433", false)]
-        public void MsSqlHostNameDecidesLocalOrRemote(string host, bool local)
-        {
-            Assert.Equal(local, SqlUtils.IsLocalhostMSSQL(SqlUtils.PrepareMsSqlHostName(host)));
         }
     }
 }

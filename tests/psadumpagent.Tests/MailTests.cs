@@ -6,6 +6,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Runtime.Versioning;
+using System.Xml.Linq;
 using Xunit;
 
 namespace psadumpagent.Tests
@@ -186,6 +187,11 @@ namespace psadumpagent.Tests
 
             Assert.Equal("Hello", File.ReadAllText(Path.Combine(Store, asciiDomain, "info", "cur", "1")));
             Assert.Equal("Offer", File.ReadAllText(Path.Combine(Store, asciiDomain, "sales", "new", "2")));
+            XElement tech = XElement.Load(env.GetMailTechXmlLogFile());
+            Assert.Equal(new[] { "info@" + asciiDomain, "sales@" + asciiDomain },
+                         tech.Elements("mailbox").Select(m => (string)m.Attribute("name")));
+            Assert.Equal(Path.Combine(Store, asciiDomain, "sales", "new", "2"), (string)tech.Elements("mailbox").Last().Element("file"));
+            Assert.Empty(tech.Elements("warning"));
             string log = ReadLog(session);
             Assert.DoesNotContain("WARNING", log);
             string started = Assert.Single(log.Split('\n'), l => l.Contains("Mail content restore started"));

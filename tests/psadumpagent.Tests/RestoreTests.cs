@@ -79,7 +79,6 @@ namespace psadumpagent.Tests
             return Directory.GetFileSystemEntries(Path.Combine(Host.Root, "tmp"), prefix + "-*");
         }
 
-        // J8
         [Fact]
         public void SessionFolderGetsPsarestoreLogFilteredByVerboseLevel()
         {
@@ -132,7 +131,6 @@ namespace psadumpagent.Tests
             Assert.Throws<BUFatalException>(() => new RestoreEnv(new RestoreParams { m_verboseLevel = 1 }));
         }
 
-        // J10
         [Fact]
         public void MimeTypesReplaceTheSubdomainMapUnlessMergeIsAsked()
         {
@@ -174,7 +172,6 @@ namespace psadumpagent.Tests
             Assert.Empty(TempLeftovers("re-rmt-mime"));
         }
 
-        // J11
         [Fact]
         public void AspNetSettingsOfTheDumpGoToMachineAndWebConfig()
         {
@@ -224,7 +221,6 @@ namespace psadumpagent.Tests
             Assert.Equal(webBefore, File.ReadAllText(Path.Combine(AspNetDir, "web.config")));
         }
 
-        // J13
         [Fact]
         public void IisLoggingIsSwitchedOffAndOnThroughAppcmd()
         {
@@ -252,7 +248,6 @@ namespace psadumpagent.Tests
             }
         }
 
-        // J12
         private static MsSqlScriptExecutor NewExecutor(string script)
         {
             return new MsSqlScriptExecutor("localhost", "sa", "admin-pw", "shop_user", "user-pw",
