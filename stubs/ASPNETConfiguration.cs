@@ -81,17 +81,21 @@ namespace ASPNETConfigure
         {
             var doc = new XmlDocument { XmlResolver = null };
             doc.Load(path);
-            foreach (string[] a in s_attributes)
-                m_defaults[a[0]] = (find(doc, a[1], false) as XmlElement)?.GetAttributeNode(a[2])?.Value;
+            readAttributes(doc, m_defaults);
         }
 
         public void load(XmlDocument doc)
         {
             m_doc = doc ?? throw new ArgumentNullException("doc");
+            readAttributes(doc, m_values);
+            readMap(ConnectionStrings, "connectionStrings", "add", "name", "connectionString");
+            readMap(CustomErrors, "system.web/customErrors", "error", "statusCode", "redirect");
+        }
+
+        private static void readAttributes(XmlDocument doc, Dictionary<string, string> values)
+        {
             foreach (string[] a in s_attributes)
-                m_values[a[0]] = (find(doc, a[1], false) as XmlElement)?.GetAttributeNode(a[2])?.Value;
-            readMap(ConnectionStrings, "connectionStrings", "name", "connectionString");
-            readMap(CustomErrors, "system.web/customErrors", "statusCode", "redirect");
+                values[a[0]] = find(doc, a[1], false)?.GetAttributeNode(a[2])?.Value;
         }
 
         /// <summary>Writes the properties back into the document given to load.</summary>
@@ -106,24 +110,23 @@ namespace ASPNETConfigure
                 if (v != null) e.SetAttribute(a[2], v);
                 else e?.RemoveAttribute(a[2]);
             }
-            writeMap(ConnectionStrings, "connectionStrings", "name", "connectionString");
-            writeMap(CustomErrors, "system.web/customErrors", "statusCode", "redirect");
+            writeMap(ConnectionStrings, "connectionStrings", "add", "name", "connectionString");
+            writeMap(CustomErrors, "system.web/customErrors", "error", "statusCode", "redirect");
         }
 
-        private void readMap(Dictionary<string, string> map, string path, string keyAttr, string valueAttr)
+        private void readMap(Dictionary<string, string> map, string path, string itemName, string keyAttr, string valueAttr)
         {
             map.Clear();
             XmlElement parent = find(m_doc, path, false);
             if (parent == null) return;
             foreach (XmlNode n in parent.ChildNodes)
-                if (n is XmlElement e && e.Name == (path == "connectionStrings" ? "add" : "error"))
+                if (n is XmlElement e && e.Name == itemName)
                     map[e.GetAttribute(keyAttr)] = e.GetAttribute(valueAttr);
         }
 
         /// <summary>The map is authoritative: entries are updated, added, and the others removed.</summary>
-        private void writeMap(Dictionary<string, string> map, string path, string keyAttr, string valueAttr)
+        private void writeMap(Dictionary<string, string> map, string path, string itemName, string keyAttr, string valueAttr)
         {
-            string itemName = path == "connectionStrings" ? "add" : "error";
             XmlElement parent = find(m_doc, path, map.Count > 0);
             if (parent == null) return;
             var done = new HashSet<string>();
