@@ -16,10 +16,11 @@ namespace psadumpagent
         private static void load()
         {
             Logger.Debug("Loading database providers");
-            m_providers = new Dictionary<DatabaseType, DatabaseProvider>();
+            Dictionary<DatabaseType, DatabaseProvider> providers = new Dictionary<DatabaseType, DatabaseProvider>();
 
-            m_providers[DatabaseType.MSSQL] = new MsSqlDatabaseProvider();
-            m_providers[DatabaseType.MySql] = new MySqlDatabaseProvider();
+            providers[DatabaseType.MSSQL] = new MsSqlDatabaseProvider();
+            providers[DatabaseType.MySql] = new MySqlDatabaseProvider();
+            m_providers = providers;
         }
 
         public static DatabaseProvider getDatabaseProvider(DbServer dbserver)
@@ -31,7 +32,7 @@ namespace psadumpagent
                 throw new ArgumentNullException("dbserver.type");
 
             // Lazy loading without locking, so concurrent first calls may each build the
-            // dictionary.
+            // dictionary; it is published only when filled.
             if (m_providers == null)
                 load();
 

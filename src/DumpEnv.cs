@@ -198,6 +198,16 @@ public class DumpEnv : CommonEnv, IDisposable
          // list, so it must happen before the maximum status is computed.
          IList<DumpStatusErrors> dumpStatuses = DumpStatus.GetRegistredErrors();
          status = DumpStatusErrors.GetMaxStatus(dumpStatuses).ToString().ToLower();
+         // The failed flag overrides whatever was collected. Warning is renamed to
+         // "warnings" both in the file and in the returned value.
+         if (failed)
+         {
+            status = "error";
+         }
+         if (status.Equals("warning"))
+         {
+            status = "warnings";
+         }
          if (!string.IsNullOrEmpty(sessionPath))
          {
             using (StreamWriter sw = new StreamWriter(System.IO.Path.Combine(sessionPath, resultFilename)))
@@ -206,16 +216,6 @@ public class DumpEnv : CommonEnv, IDisposable
                xmlWriter.Formatting = Formatting.Indented;
                xmlWriter.WriteStartDocument();
                xmlWriter.WriteStartElement("execution-result");
-               // The failed flag overrides whatever was collected. Warning is renamed to
-               // "warnings" both in the file and in the returned value.
-               if (failed)
-               {
-                  status = "error";
-               }
-               if (status.Equals("warning"))
-               {
-                  status = "warnings";
-               }
                xmlWriter.WriteAttributeString("status", status);
                xmlWriter.WriteAttributeString("local-dump-created", DumpStatus.LocalDumpCreated ? "true" : "false");
                xmlWriter.WriteAttributeString("export-dump-created", DumpStatus.ExportDumpCreated ? "true" : "false");

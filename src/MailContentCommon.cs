@@ -345,6 +345,7 @@ sealed class MailContentRestorer : MailContentCommon
          // Waits until the thread has set m_runned, so a WaitFor call made right after Run still
          // sees the running state.
          started.WaitOne();
+         started.Close();
       }
       catch (Exception)
       {
@@ -408,6 +409,7 @@ sealed class MailContentRestorer : MailContentCommon
          }
          finally
          {
+            PSAMailBackupRestoreStarter.OnReadingStreamError -= PSAMailBackupRestoreStarter_OnReadingStreamError;
             m_waitObject.Set();
          }
       }

@@ -118,10 +118,9 @@ namespace psadumpagent
 
             m_onceMatchedRegexpForExcludeSqlCommand.Add(m_createDbRegex, "Skipping command for database create.");
             m_onceMatchedRegexpForExcludeSqlCommand.Add(m_dropDbRegex, "Skipping command for database remove.");
-            // The login is placed into the pattern unescaped, so regex metacharacters in it change
-            // what these two patterns match.
-            m_onceMatchedRegexpForExcludeSqlCommand.Add(new Regex(String.Format (@"\s*DROP\s+USER\s+\[{0}\]", userLogin), RegexOptions.Compiled | RegexOptions.IgnoreCase), "Skipping command for current user removing.");
-            m_onceMatchedRegexpForExcludeSqlCommand.Add(new Regex(String.Format(@"\s*CREATE\s+USER\s+\[{0}\]", userLogin), RegexOptions.Compiled | RegexOptions.IgnoreCase), "Skipping command for current user creation.");
+            // The login is escaped, so a domain account such as DOMAIN\user is matched as written.
+            m_onceMatchedRegexpForExcludeSqlCommand.Add(new Regex(String.Format (@"\s*DROP\s+USER\s+\[{0}\]", Regex.Escape(userLogin)), RegexOptions.Compiled | RegexOptions.IgnoreCase), "Skipping command for current user removing.");
+            m_onceMatchedRegexpForExcludeSqlCommand.Add(new Regex(String.Format(@"\s*CREATE\s+USER\s+\[{0}\]", Regex.Escape(userLogin)), RegexOptions.Compiled | RegexOptions.IgnoreCase), "Skipping command for current user creation.");
 
             m_textReader = new InternalTextReader(textReader);
             // Init reads the header up to the first GO after CREATE DATABASE; those lines are
@@ -684,12 +683,13 @@ namespace psadumpagent
 
         private void recreateDatabase(SqlConnection connection)
         {
-            // Drops other sessions so DROP DATABASE does not fail on open connections; this throws
-            // if the database does not exist yet.
+            // Drops other sessions so DROP DATABASE does not fail on open connections; both are
+            // skipped when the database does not exist yet.
             setDatabaseUserAccessMode(connection, "SINGLE_USER");
 
             SqlCommand cmdDrop = connection.CreateCommand();
-            cmdDrop.CommandText = String.Format("DROP DATABASE [{0}]", QuoteIdentifier(m_dbName));
+            cmdDrop.CommandText = String.Format("IF DB_ID(@dbName) IS NOT NULL DROP DATABASE [{0}]", QuoteIdentifier(m_dbName));
+            cmdDrop.Parameters.Add("@dbName", SqlDbType.NVarChar, 128).Value = m_dbName;
             execNonQuery(cmdDrop);
 
             string createDbQueryStr = getCreateDbQueryFromScript();
@@ -734,7 +734,8 @@ namespace psadumpagent
             }
 
             SqlCommand cmdAlter = connection.CreateCommand();
-            cmdAlter.CommandText = string.Format("ALTER DATABASE [{0}] SET {1} WITH ROLLBACK IMMEDIATE", QuoteIdentifier(m_dbName), mode);
+            cmdAlter.CommandText = string.Format("IF DB_ID(@dbName) IS NOT NULL ALTER DATABASE [{0}] SET {1} WITH ROLLBACK IMMEDIATE", QuoteIdentifier(m_dbName), mode);
+            cmdAlter.Parameters.Add("@dbName", SqlDbType.NVarChar, 128).Value = m_dbName;
             execNonQuery(cmdAlter);
         }
 
@@ -1002,8 +1003,8 @@ namespace psadumpagent
             }            
 
             /// <summary>
-            /// Returns the next line including its newline, or null at end; header lines come back
-            /// without a newline.
+            /// Returns the next line including its newline, or null at end; header lines, read
+            /// without one, get a newline back.
             /// </summary>
             private string ReadRawLine()
             {
@@ -1017,7 +1018,7 @@ namespace psadumpagent
                         string result = m_initialStrings[m_currentInitString];
                         ++m_currentInitString;
 
-                        return result;
+                        return result + "\n";
                     }
                     else
                     {

@@ -126,21 +126,28 @@ namespace psadumpagent
             // Dump files go to the utility through a temporary file, one "key<TAB>value" line per
             // entry, in sorted key order because the dictionary is sorted. An empty dictionary
             // produces an empty file.
-            m_dumpFilesArg = CommonEnv.GetTempFileName("pmbrs-smcr-files");
-            using(var files = new StreamWriter(m_dumpFilesArg))
+            string dumpFilesArg = CommonEnv.GetTempFileName("pmbrs-smcr-files");
+            using(var files = new StreamWriter(dumpFilesArg))
                 foreach (var kvp in dumpFiles)
                     files.WriteLine($"{kvp.Key}\t{kvp.Value}");
 
             var parameters = new List<string> {
                                          String.Format("--pid={0}", Process.GetCurrentProcess().Id),
                                          "--formatoutput",
-                                         String.Format("--dump-files={0}", m_dumpFilesArg),
+                                         String.Format("--dump-files={0}", dumpFilesArg),
                                          String.Format("--logpath={0}", LogDirectory)
             };
             if (deleteDumps)
                 parameters.Add("--deletedumps");
 
-            execUtil(TaskName, utilityName, parameters, AccountInfo);
+            // A start that fails deletes its own list; a running restore keeps the one it was given.
+            try {
+                execUtil(TaskName, utilityName, parameters, AccountInfo);
+            } catch {
+                psabackupcommon.FileUtils.TryDeleteFile(dumpFilesArg);
+                throw;
+            }
+            m_dumpFilesArg = dumpFilesArg;
         }
 
         public static void WaitForExit()
@@ -216,11 +223,11 @@ namespace psadumpagent
                 // argument alone if that argument is rooted.
                 m_workProcess = psabackupcommon.ExecUtils.execExtUtilAsync(Path.Combine(CommonEnv.PanelAdminBinDir, utilName),
                                                                            arguments, inputInfo, true, true);
+                // The root task is opened before the readers start, so every record parsed from
+                // the output lands under it.
+                MailTask.NewTask(taskName);
                 m_workProcessReadOutputTask = ReadWorkProcessOutputAsync();
                 m_workProcessReadErrorTask = ReadWorkProcessErrorAsync();
-                // The root task is opened after the readers start, so a TaskStart record parsed
-                // first would become the parent of this task instead of its child.
-                MailTask.NewTask(taskName);
             } catch (Exception ex) {
                 throw new BUException(string.Format("Cannot start utility '{0}' [{1}]!", utilName, ex.Message), ex);
             }

@@ -47,14 +47,14 @@ namespace psadumpagent
 		
 		public PSASQLRecordSet query(string queryStr, params object[] parameters)
 		{
-			// GetTickCount wraps around about every 49.7 days. Taking the absolute difference
-			// keeps the logged figure from becoming huge, but it is inexact across a wrap.
+			// GetTickCount wraps around about every 49.7 days; the unsigned difference stays
+			// exact across a wrap.
 			uint dwStart = GetTickCount();
 
 			PSASQLRecordSet result = new PSASQLRecordSet(db.query(queryStr, parameters));
 
 			uint dwEnd = GetTickCount();
-			Env.addTrace(string.Format("Last query time:{0} ms", (dwEnd > dwStart) ? dwEnd - dwStart : dwStart - dwEnd));
+			Env.addTrace(string.Format("Last query time:{0} ms", unchecked(dwEnd - dwStart)));
 			return result;
 		}
 
@@ -63,7 +63,7 @@ namespace psadumpagent
 			uint dwStart = GetTickCount();
 			db.execute(queryStr, parameters);
 			uint dwEnd = GetTickCount();
-			Env.addTrace(string.Format("Last query time:{0} ms", (dwEnd > dwStart) ? dwEnd - dwStart : dwStart - dwEnd));
+			Env.addTrace(string.Format("Last query time:{0} ms", unchecked(dwEnd - dwStart)));
 		}
 
 		public string escape(string value)

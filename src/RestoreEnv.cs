@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using psabackupcommon;
 using psacommon;
 using psadumpschema;
@@ -889,7 +890,7 @@ namespace psadumpagent
                 XmlNode errorDocsRootNode = errorDocsDom.DocumentElement;
                 if (null != errorDocsRootNode)
                 {
-                    foreach (XmlElement node in errorDocsRootNode.ChildNodes)
+                    foreach (XmlElement node in errorDocsRootNode.ChildNodes.Cast<XmlElement>().ToList())
                     {
                         if (!node.HasAttributes)
                         {

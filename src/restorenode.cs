@@ -30,18 +30,26 @@ namespace psadumpagent
             m_tempFileName = CommonEnv.GetTempFileName("rn-cid");
             // Env is read here through the property, which returns m_env because m_parent is null,
             // so m_env must be set before this line.
-            Env.UnpackCidToFile(cid, m_tempFileName);
-            m_unzipper = new Zipper(m_tempFileName, true);
-            // An archive without the XML entry cannot be walked, so construction fails rather than
-            // leaving a node with no element.
-            if (m_unzipper.locateFile(MailArchiveNode.XML_DATA))
+            try
             {
-                m_xmlDoc = m_unzipper.readXml(MailArchiveNode.XML_DATA);
-                m_xml = m_xmlDoc.DocumentElement;
+                Env.UnpackCidToFile(cid, m_tempFileName);
+                m_unzipper = new Zipper(m_tempFileName, true);
+                // An archive without the XML entry cannot be walked, so construction fails rather than
+                // leaving a node with no element; the zip and the temp file are released first.
+                if (m_unzipper.locateFile(MailArchiveNode.XML_DATA))
+                {
+                    m_xmlDoc = m_unzipper.readXml(MailArchiveNode.XML_DATA);
+                    m_xml = m_xmlDoc.DocumentElement;
+                }
+                else
+                {
+                    throw new InvalidOperationException("Cannot locate xml entry in archive file!");
+                }
             }
-            else
+            catch
             {
-                throw new InvalidOperationException("Cannot locate xml entry in archive file!");
+                Close();
+                throw;
             }
         }
 

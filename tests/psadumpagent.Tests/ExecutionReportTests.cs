@@ -22,5 +22,15 @@ namespace psadumpagent.Tests
             Assert.Equal("warning", message.GetAttribute("severity"));
             Assert.Equal("Mailbox of info@example.com skipped", message.SelectSingleNode("description").InnerText);
         }
+
+        [Fact]
+        public void WithoutSessionFolderFailedRunIsErrorAndWarningIsWarnings()
+        {
+            DumpEnv env = Host.NewDumpEnv();
+            env.addWarning("Mailbox of info@example.com skipped");
+
+            Assert.Equal("warnings", DumpEnv.writeExecuteResult(null, false, "result.xml"));
+            Assert.Equal("error", DumpEnv.writeExecuteResult("", true, "result.xml"));
+        }
     }
 }

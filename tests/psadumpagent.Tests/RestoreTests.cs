@@ -5,7 +5,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Xml;
+using Microsoft.Data.SqlClient;
 using psabackupcommon;
 using psadumpschema;
 using psadumpschema.Types;
@@ -273,6 +275,30 @@ namespace psadumpagent.Tests
             Assert.Equal(new Version(10, 50, 1600, 1), Field(executor, "m_serverVersion"));
             Assert.Equal(new[] { "shop|C:\\Data\\shop.mdf|DataFile", "shop_2|C:\\Data\\shop_2.ndf|DataFile", "shop_log|C:\\Data\\shop_log.ldf|LogFile" },
                 executor.PathsForChange.Select(p => p.Name + "|" + p.Path + "|" + p.PathType));
+        }
+
+        [Fact]
+        public void ScriptIsReplayedWithTheLineBreaksOfItsHeader()
+        {
+            TextReader reader = (TextReader)Field(NewExecutor(Script), "m_textReader");
+
+            StringBuilder replayed = new StringBuilder();
+            for (string line; (line = reader.ReadLine()) != null; )
+                replayed.Append(line);
+            Assert.Equal(Script, replayed.ToString());
+        }
+
+        [Fact]
+        public void DomainLoginOfTheRestoringUserIsSkippedAsWritten()
+        {
+            string session = Host.NewDir();
+            MsSqlScriptExecutor executor = new MsSqlScriptExecutor("localhost", "sa", "admin-pw", "SHOP\\user", "user-pw",
+                new StringReader(Script), NewRestoreEnv(session), "shop");
+
+            Call(executor, "executeCommand", new SqlCommand("DROP USER [SHOP\\user]"));
+
+            Assert.Contains("Skipping command for current user removing.", Log(session));
+            Assert.DoesNotContain("WARNING", Log(session));
         }
 
         [Fact]
