@@ -174,16 +174,16 @@ public abstract class MailContentCommon
    }
 
    /// <summary>
-   /// Builds the account list as ASCII XML: one Domain element per domain, in the order first seen,
-   /// with one Account per mailbox. When includePasswords is false, each password is replaced by
-   /// five asterisks.
+   /// Builds the account list as ASCII XML (other characters as character references): one Domain
+   /// element per domain, in the order first seen, with one Account per mailbox. When
+   /// includePasswords is false, each password is replaced by five asterisks.
    /// </summary>
    private string GetAccountsStr(bool includePasswords)
    {
       GatherDomainsInfo();
       using (MemoryStream stream = new MemoryStream())
       {
-         XmlWriter writer = new XmlTextWriter(stream, Encoding.ASCII);
+         XmlWriter writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = Encoding.ASCII, OmitXmlDeclaration = true });
          writer.WriteStartElement("Accounts");
          foreach (string domain in m_domains)
          {
