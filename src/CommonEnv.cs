@@ -378,10 +378,10 @@ namespace psadumpagent
 			{
 				// On version 12.0 and later running on a 64-bit OS, the 64-bit admin bin directory
 				// is used.
-				string febootstrapDir = psabackupcommon.Config.getPSAVersion() >= new Version("12.0") && Environment.Is64BitOperatingSystem
+				string adminBinDir = psabackupcommon.Config.getPSAVersion() >= new Version("12.0") && Environment.Is64BitOperatingSystem
 											? PanelAdminBin64Dir
 											: PanelAdminBinDir;
-				return Path.Combine(febootstrapDir, "websrvmng");
+				return Path.Combine(adminBinDir, "websrvmng");
 			}
 		}
 

@@ -504,12 +504,12 @@ namespace psadumpagent
             // Only the first match is recorded, but every match is replaced with 10% so the
             // restore grows in small steps.
             const string strGrowthRegexString = @",\s*FILEGROWTH\s*=\s*(?<growth>[0-9KMGTB\ ]+\s*%?)?";
-            Regex growthRege = new Regex(strGrowthRegexString);
-            Match growthMatch = growthRege.Match(retString);
+            Regex growthRegex = new Regex(strGrowthRegexString);
+            Match growthMatch = growthRegex.Match(retString);
             if (growthMatch.Success)
             {
                 scriptChange.Growth = growthMatch.Groups["growth"].Value;
-                retString = growthRege.Replace(retString, ", FILEGROWTH = 10%");
+                retString = growthRegex.Replace(retString, ", FILEGROWTH = 10%");
             }
             return retString;
         }
@@ -520,12 +520,12 @@ namespace psadumpagent
             // Removes the SIZE clause completely so the file is created at the server default
             // size.
             const string strSizeRegexString = @",\s*SIZE\s*=\s*(?<size>[0-9KMGTB\ ]+)";
-            Regex sizeRege = new Regex(strSizeRegexString);
-            Match sizeMatch = sizeRege.Match(retString);
+            Regex sizeRegex = new Regex(strSizeRegexString);
+            Match sizeMatch = sizeRegex.Match(retString);
             if (sizeMatch.Success)
             {
                 scriptChange.Size = sizeMatch.Groups["size"].Value;
-                retString = sizeRege.Replace(retString, "");
+                retString = sizeRegex.Replace(retString, "");
             }
             return retString;
         }

@@ -25,9 +25,9 @@ namespace psadumpagent
             m_repository = new Repository(Env.CommonParameters.m_verboseLevel > 0);
         }
 
-        public RepositoryHelper(CommonEnv dumpEnv, IntPtr loggerPointer)
+        public RepositoryHelper(CommonEnv env, IntPtr loggerPointer)
         {
-            Env = dumpEnv;
+            Env = env;
             m_loggerPointer = loggerPointer;
             m_repository = new Repository(loggerPointer, Env.CommonParameters.m_verboseLevel > 0);
         }
