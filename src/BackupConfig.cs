@@ -22,8 +22,7 @@ namespace psadumpagent
 				System.Object value = Config.GetValue("Debug");
 				if (value is System.Int32)
 				{
-					System.Int32 value2 = (Int32)value;
-					m_DebugMode = (value2 != 0);
+					m_DebugMode = ((Int32)value != 0);
 				}
 			}
 			catch {

@@ -475,8 +475,8 @@ namespace psadumpagent
             {
                 if(r.next())
                 {
-                    adminLogin = (string)r["admin_login"];
-                    adminPassword = PsaFactory.Psafactory.psa.DecryptPassword((string)r["admin_password"]);
+                    adminLogin = r["admin_login"];
+                    adminPassword = PsaFactory.Psafactory.psa.DecryptPassword(r["admin_password"]);
                 }
             }
         }
@@ -487,8 +487,8 @@ namespace psadumpagent
         /// </summary>
         private void getMssqlDbLimitsFromPsaDb(string dbName, string host, string port, out long maxDbFileSize, out long maxDbLogFileSize)
         {
-            maxDbFileSize = (long)-1;
-            maxDbLogFileSize = (long)-1;
+            maxDbFileSize = -1;
+            maxDbLogFileSize = -1;
 
             string query = "SELECT lim.limit_name, lim.value " +
 "FROM data_bases AS db " +
@@ -512,13 +512,13 @@ namespace psadumpagent
                 {
                     // Both names are checked independently; if a limit row appears twice, the last
                     // value read wins.
-                    if (0 == ((string)r[0]).CompareTo("mssql_dbase_filesize"))
+                    if (0 == r[0].CompareTo("mssql_dbase_filesize"))
                     {
-                        maxDbFileSize = Convert.ToInt64((string)r[1]);
+                        maxDbFileSize = Convert.ToInt64(r[1]);
                     }
-                    if (0 == ((string)r[0]).CompareTo("mssql_dbase_log_filesize"))
+                    if (0 == r[0].CompareTo("mssql_dbase_log_filesize"))
                     {
-                        maxDbLogFileSize = Convert.ToInt64((string)r[1]);
+                        maxDbLogFileSize = Convert.ToInt64(r[1]);
                     }
                 }
             }
@@ -557,8 +557,8 @@ namespace psadumpagent
             try
             {
 
-                long maxDbFileSize = (long)-1;
-                long maxDbLogFileSize = (long)-1;
+                long maxDbFileSize = -1;
+                long maxDbLogFileSize = -1;
 
                 getMssqlDbLimitsFromPsaDb(dbName, host, port, out maxDbFileSize, out maxDbLogFileSize);
 
@@ -674,15 +674,15 @@ namespace psadumpagent
                 {
                     throw new BUException(string.Format("Unable to restore the Microsoft SQL database: '{0}': File size ({1}Mb) in backup is greater than the maximum allowed size: {2}Mb",
                                             dbName,
-                                            (long)(dbSize / (1024 * 1024)),
-                                            (long)(maxDbFileSize / (1024 * 1024))));
+                                            dbSize / (1024 * 1024),
+                                            maxDbFileSize / (1024 * 1024)));
                 }
                 if(maxDbLogFileSize > 0 && dbLogSize > maxDbLogFileSize)
                 {
                     throw new BUException(string.Format("Unable to restore the Microsoft SQL database: '{0}': Log file size ({1}Mb) in backup is greater than the maximum allowed size: {2}Mb",
                                             dbName,
-                                            (long)(dbLogSize / (1024 * 1024)),
-                                            (long)(maxDbLogFileSize / (1024 * 1024))));
+                                            dbLogSize / (1024 * 1024),
+                                            maxDbLogFileSize / (1024 * 1024)));
                 }
 
                 // SINGLE_USER with ROLLBACK IMMEDIATE drops other sessions so REPLACE can
@@ -755,7 +755,7 @@ namespace psadumpagent
             {
                 if (dbServersInfo.next())
                 {
-                    string paramsRecId = (string)dbServersInfo["parameters_id"];
+                    string paramsRecId = dbServersInfo["parameters_id"];
                     if (string.IsNullOrEmpty(paramsRecId))
                         return res;
 

@@ -50,7 +50,6 @@ namespace psadumpagent
             if (!Int32.TryParse(dbserver.port, out port))
                 port = 3306;
 
-            string dumpFileName = backupFileName;
             string configFileName = CommonEnv.GetTempFileName("mysdp-dd-config");
 
             // This is set only when this method itself turned SystemBackupEnabled off, so the
@@ -108,7 +107,7 @@ namespace psadumpagent
                     " " +
                     ExecUtils.escapeCmdArgument(database.name) +
                     " > " +
-                    ExecUtils.escapeCmdArgument(dumpFileName);
+                    ExecUtils.escapeCmdArgument(backupFileName);
 
                 // Standard output is redirected to the dump file by the "> file" part of the
                 // command line.
